@@ -1,4 +1,3 @@
-using Aspose.Email.Mapi;
 using System;
 using System.Collections.Generic;
 using System.IO;
