@@ -233,7 +233,7 @@ namespace DrateRo
                                         if (line.StartsWith("X-Gmail-Labels:"))
                                         {
                                             googleTakeOut = true;
-                                            folderName = line.Replace("X-Gmail-Labels:", "");
+                                            folderName = line.Replace("X-Gmail-Labels:", "").TrimStart();
                                             gLabels = folderName.Split(',');
                                             // Only the first comma-separated label becomes the
                                             // folder, so "Inbox,Important" files the message under
