@@ -257,10 +257,15 @@ namespace DrateRo
                                 try
                                 {
                                     // A line starting with the current separator, or the last line
-                                    // read, closes the message collected so far; on the first
+                                    // read, closes the message collected so far; a last line that is
+                                    // not a separator joins that message first. On the first
                                     // separator the builder is still empty, so nothing is written.
                                     if (line.StartsWith(from) || reader.EndOfStream)
                                     {
+                                        if (!line.StartsWith(from))
+                                        {
+                                            builder.AppendLine(line);
+                                        }
                                         if (builder.Length > 0)
                                         {
                                             string str2 = builder.ToString();
