@@ -207,7 +207,7 @@ namespace DrateRo
                                     {
                                         line = line.Replace("<x-html>", "");
                                         line = line.Replace("</x-html>", "");
-                                        line = line.Replace("<X-HTML>>", "");
+                                        line = line.Replace("<X-HTML>", "");
                                         line = line.Replace("</X-HTML>", "");
                                         ini = true;
                                     }
