@@ -24,7 +24,7 @@ namespace DrateRo
         /// </summary>
         public bool checkMbox(string mboxPath)
         {
-            bool flag = false;
+            bool isMbox = false;
             try
             {
                 using (FileStream stream = File.OpenRead(mboxPath))
@@ -34,10 +34,10 @@ namespace DrateRo
                     // precedence; 0x400 is the buffer size in characters.
                     using (StreamReader reader = new StreamReader(stream, Encoding.Default, true, 0x400))
                     {
-                        string str = reader.ReadLine();
-                        if (!string.IsNullOrEmpty(str) && str.StartsWith("From "))
+                        string firstLine = reader.ReadLine();
+                        if (!string.IsNullOrEmpty(firstLine) && firstLine.StartsWith("From "))
                         {
-                            flag = true;
+                            isMbox = true;
                         }
                     }
                 }
@@ -45,7 +45,7 @@ namespace DrateRo
             catch
             {
             }
-            return flag;
+            return isMbox;
         }
 
         /// <summary>
@@ -56,12 +56,12 @@ namespace DrateRo
         {
             if (!string.IsNullOrEmpty(append))
             {
-                string[] strArray = append.Split(new char[] { '\\' });
-                for (int i = 0; i < strArray.Length; i++)
+                string[] parts = append.Split(new char[] { '\\' });
+                for (int i = 0; i < parts.Length; i++)
                 {
-                    if (!string.IsNullOrEmpty(strArray[i]))
+                    if (!string.IsNullOrEmpty(parts[i]))
                     {
-                        sourcePath = Path.Combine(sourcePath, strArray[i]);
+                        sourcePath = Path.Combine(sourcePath, parts[i]);
                     }
                 }
             }
@@ -83,11 +83,11 @@ namespace DrateRo
                 try
                 {
                     string[] files = Directory.GetFiles(folderPath);
-                    for (int j = 0; j < files.Length; j++)
+                    for (int i = 0; i < files.Length; i++)
                     {
                         try
                         {
-                            File.Delete(files[j]);
+                            File.Delete(files[i]);
                         }
                         catch
                         {
