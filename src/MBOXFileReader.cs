@@ -144,7 +144,7 @@ namespace DrateRo
         /// </summary>
         public List<mbox_mime_items> MboxReader(string mboxPath, bool mboxCheck = false, IProgressCallback _callback = null, Label pr_status = null)
         {
-            int num;
+            int messageCount;
             _emlPathList = new List<mbox_mime_items>();
             GoogleTakeOutFolderList = new List<string>();
             // A caller-set tempPath is used as it stands; otherwise a fixed folder under the
@@ -159,22 +159,22 @@ namespace DrateRo
             }
             try
             {
-                string attachmentFolder = "";
+                string outputFolder = "";
                 try
                 {
-                    if (string.IsNullOrEmpty(attachmentFolder))
+                    if (string.IsNullOrEmpty(outputFolder))
                     {
                         // Output always goes to an "mbox-output" subfolder of tempPath, which is
                         // emptied first so files from an earlier run cannot mix with this one.
-                        attachmentFolder = PathCombine(tempPath, "mbox-output");
-                        if (Directory.Exists(attachmentFolder))
+                        outputFolder = PathCombine(tempPath, "mbox-output");
+                        if (Directory.Exists(outputFolder))
                         {
-                            EraseDirectory(attachmentFolder, true);
-                            Directory.CreateDirectory(attachmentFolder);
+                            EraseDirectory(outputFolder, true);
+                            Directory.CreateDirectory(outputFolder);
                         }
                         else
                         {
-                            Directory.CreateDirectory(attachmentFolder);
+                            Directory.CreateDirectory(outputFolder);
                         }
                     }
                 }
@@ -189,13 +189,13 @@ namespace DrateRo
                         using (StreamReader reader = new StreamReader(stream, Encoding.Default, true, 0x400))
                         {
                             StringBuilder builder = new StringBuilder();
-                            num = 0;
+                            messageCount = 0;
                             string line = null;
                             bool googleTakeOut = false;
                             string folderName = "Mail";
-                            string[] gLabels = null;
-                            bool ini = false;
-                            string from = "From ";
+                            string[] labels = null;
+                            bool xHtml = false;
+                            string separator = "From ";
                             while ((line = reader.ReadLine()) != null)
                             {
                                 if (!string.IsNullOrEmpty(line))
@@ -206,16 +206,16 @@ namespace DrateRo
                                         line = line.Replace("</x-html>", "");
                                         line = line.Replace("<X-HTML>", "");
                                         line = line.Replace("</X-HTML>", "");
-                                        ini = true;
+                                        xHtml = true;
                                     }
                                     // After an x-html marker has been seen, a "From ???@???" line
                                     // becomes the separator for the rest of the file, and
                                     // multipart Content-Type headers are rewritten as text/html.
-                                    if (ini)
+                                    if (xHtml)
                                     {
                                         if (line.StartsWith("From ???@???"))
                                         {
-                                            from = "From ???@???";
+                                            separator = "From ???@???";
                                         }
                                         if (line.StartsWith("Content-Type"))
                                         {
@@ -231,12 +231,12 @@ namespace DrateRo
                                         {
                                             googleTakeOut = true;
                                             folderName = line.Replace("X-Gmail-Labels:", "").TrimStart();
-                                            gLabels = folderName.Split(',');
+                                            labels = folderName.Split(',');
                                             // Only the first comma-separated label becomes the
                                             // folder, so "Inbox,Important" files the message under
                                             // "Inbox"; the full array is still stored on the item
                                             // as labels.
-                                            folderName = gLabels[0];
+                                            folderName = labels[0];
                                             GoogleTakeOutFolderList.Add(folderName);
                                         }
                                     }
@@ -247,7 +247,7 @@ namespace DrateRo
                                 // In check mode, reading stops after about five messages have been
                                 // written, which is enough to test the file without splitting all
                                 // of it.
-                                if (mboxCheck && (num > 3))
+                                if (mboxCheck && (messageCount > 3))
                                 {
                                     break;
                                 }
@@ -257,25 +257,25 @@ namespace DrateRo
                                     // read, closes the message collected so far; a last line that is
                                     // not a separator joins that message first. On the first
                                     // separator the builder is still empty, so nothing is written.
-                                    if (line.StartsWith(from) || reader.EndOfStream)
+                                    if (line.StartsWith(separator) || reader.EndOfStream)
                                     {
-                                        if (!line.StartsWith(from))
+                                        if (!line.StartsWith(separator))
                                         {
                                             builder.AppendLine(line);
                                         }
                                         if (builder.Length > 0)
                                         {
-                                            string str2 = builder.ToString();
+                                            string message = builder.ToString();
                                             // Messages are numbered from zero and padded to eight
                                             // digits, so the third message becomes "00000002.eml"
                                             // and names sort in read order.
-                                            string str3 = num.ToString("D8");
-                                            string item = PathCombine(attachmentFolder, str3 + ".eml");
-                                            if (ini)
+                                            string fileName = messageCount.ToString("D8");
+                                            string emlPath = PathCombine(outputFolder, fileName + ".eml");
+                                            if (xHtml)
                                             {
-                                                ini = false;
+                                                xHtml = false;
                                             }
-                                            File.WriteAllText(item, str2);
+                                            File.WriteAllText(emlPath, message);
                                             // A file with no Gmail labels still gets one folder
                                             // entry, the default "Mail", so callers always see at
                                             // least one folder once a message is written.
@@ -283,18 +283,18 @@ namespace DrateRo
                                             {
                                                 GoogleTakeOutFolderList.Add(folderName);
                                             }
-                                            mbox_mime_items mbx_itm = new mbox_mime_items();
-                                            mbx_itm.email_file_path = item;
-                                            mbx_itm.folder_name = folderName;
-                                            mbx_itm.labels = gLabels;
-                                            mbx_itm.google_takeout = googleTakeOut;
+                                            mbox_mime_items mboxItem = new mbox_mime_items();
+                                            mboxItem.email_file_path = emlPath;
+                                            mboxItem.folder_name = folderName;
+                                            mboxItem.labels = labels;
+                                            mboxItem.google_takeout = googleTakeOut;
 
-                                            _emlPathList.Add(mbx_itm);
+                                            _emlPathList.Add(mboxItem);
 
-                                            num++;
+                                            messageCount++;
                                             if (_callback != null)
                                             {
-                                                _callback.SetText("Please wait - reading MBOX Messages : " + num.ToString());
+                                                _callback.SetText("Please wait - reading MBOX Messages : " + messageCount.ToString());
                                             }
                                             if (pr_status != null)
                                             {
@@ -308,7 +308,7 @@ namespace DrateRo
                                                     {
                                                         try
                                                         {
-                                                            pr_status.Text = "Please wait - reading MBOX Messages : " + num.ToString();
+                                                            pr_status.Text = "Please wait - reading MBOX Messages : " + messageCount.ToString();
                                                         }
                                                         catch
                                                         {
@@ -320,7 +320,7 @@ namespace DrateRo
                                                 {
                                                     try
                                                     {
-                                                        pr_status.Text = "Please wait - reading MBOX Messages : " + num.ToString();
+                                                        pr_status.Text = "Please wait - reading MBOX Messages : " + messageCount.ToString();
                                                     }
                                                     catch
                                                     {
@@ -330,7 +330,7 @@ namespace DrateRo
                                         }
                                         // The separator line opens the next message and is kept as
                                         // its first line; googleTakeOut is reset for each message,
-                                        // while folderName and gLabels keep the last values seen
+                                        // while folderName and labels keep the last values seen
                                         // until another X-Gmail-Labels header replaces them.
                                         if (!reader.EndOfStream)
                                         {
