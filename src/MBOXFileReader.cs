@@ -106,11 +106,9 @@ namespace DrateRo
                             try
                             {
                                 EraseDirectory(directory, recursive);
-                                continue;
                             }
                             catch
                             {
-                                continue;
                             }
                         }
                     }
@@ -304,7 +302,7 @@ namespace DrateRo
                                                 // goes on.
                                                 if (pr_status.InvokeRequired)
                                                 {
-                                                    pr_status.Invoke((Delegate)new MethodInvoker(() =>
+                                                    pr_status.Invoke(new MethodInvoker(() =>
                                                     {
                                                         try
                                                         {
