@@ -14,10 +14,6 @@ namespace DrateRo
 
         public string tempPath { get; set; }
 
-
-
-
-
         /// <summary>
         /// Treats the file as mbox only when its first line starts with "From "; an empty,
         /// unreadable or missing file returns false.
@@ -132,8 +128,6 @@ namespace DrateRo
             }
             return true;
         }
-
-
 
         /// <summary>
         /// Splits the mbox at mboxPath into one .eml file per message and returns an item per file
@@ -361,9 +355,5 @@ namespace DrateRo
             }
             return _emlPathList;
         }
-
-
-
-
     }
 }
